@@ -68,7 +68,7 @@ namespace MioModdingApi
         }
 
         /// <summary>Called by an option after its value changes; saves now or marks the file dirty.</summary>
-        internal static void Changed(ModMenuOption option, bool saveNow)
+        internal static void Changed(ModMenuOption option, bool save = true)
         {
             if (!option.HasValue) // buttons don't store anything
                 return;
@@ -80,7 +80,7 @@ namespace MioModdingApi
             ((JsonObject)Root[option.Page.ModId]!)[option.Id] = option.ToJson();
 
             dirty = true;
-            if (saveNow)
+            if (save)
                 SaveIfDirty();
         }
 

@@ -22,9 +22,9 @@ internal static partial class ModMenuUi
     private static nint gameTabLabel;
     private static readonly List<(Prefab_ref Prefab, nint World, nint Out)> instantiated = new();
 
-    private static void ApplyTabHooks()
+    private static unsafe void ApplyTabHooks()
     {
-        Localization.AddString(ModsTabKey, "Mods", Language.English);
+        Localization.AddString(ModsTabKey, "Mods", Language.english);
 
         On_World.instantiate_tree.Hook += Instantiate_tree_Hook;
         On.MioGame.GlobalFunctions.game.On_ui.set_text_1.Prefix += Set_text_Prefix;
@@ -224,7 +224,7 @@ internal static partial class ModMenuUi
 
     internal static unsafe void ApplyHooks()
     {
-        Localization.AddString(ModsRowKey, "Mods", Language.English);
+        Localization.AddString(ModsRowKey, "Mods", Language.english);
 
         On_Ui_settings.init_page.Suffix += Init_page_Suffix;
         On_Ui_settings__init_page___lambda_5.OperatorInvoke.Prefix += Add_choice_Prefix;
