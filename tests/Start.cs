@@ -29,6 +29,8 @@ internal static unsafe class Start
         GlobalFunctions.platform.win32.entrypoint.main(0, null, null);
     }
 
+    public static ModMenuPage ApiPage => ModMenu.Pages.Single(page => page.ModId == "MioModdingApi");
+
     public static string ConfigFile => Path.Combine(MioModdingApi.Instance!.GetModConfigPath(), "mod-menu.json");
 
     /// <summary>A loaded mod's page in the Mod Menu.</summary>
