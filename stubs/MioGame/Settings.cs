@@ -62,7 +62,7 @@ public unsafe struct Ui_settings
         "UI_MENU_SETTINGS_KEYBOARD_TITLE", "UI_MENU_SETTINGS_CONTROLLER_TITLE", "UI_MENU_SETTINGS_ACCESSIBILITY_TITLE",
     ];
 
-    private static readonly Array_String* YesNo = NewYesNo();
+    private static readonly Array_String* YesNo = AddStrings();
     private static readonly bool* ShowHints = Native.Alloc<bool>();
 
     public enum Cat
@@ -120,7 +120,8 @@ public unsafe struct Ui_settings
         }
     }
 
-    private static Array_String* NewYesNo()
+    // Registers the game's English texts and gives the values of a Yes/No row.
+    private static Array_String* AddStrings()
     {
         Localization.AddString("UI_MENU_SETTINGS_BOOL_NO", "No");
         Localization.AddString("UI_MENU_SETTINGS_BOOL_YES", "Yes");
