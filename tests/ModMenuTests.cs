@@ -57,6 +57,17 @@ public class ModMenuTests
     }
 
     [Fact]
+    public void AThrowingHandlerIsLoggedAndTheChangeStillCounts()
+    {
+        ModMenuPage page = Start.Page("throwing");
+        ToggleOption toggle = page.RegisterToggle("toggle", "Toggle");
+        toggle.Changed += _ => throw new InvalidOperationException("changed");
+        toggle.Value = true;
+        Assert.True((bool)JsonNode.Parse(File.ReadAllText(Start.ConfigFile))!["throwing"]!["toggle"]!);
+        Assert.Contains(Start.Log, line => line.Contains("a Changed handler for throwing/toggle threw"));
+    }
+
+    [Fact]
     public void AValueSetFromCodeIsSavedInModMenuJson()
     {
         ChoiceOption choice = Start.Page("saving").RegisterChoice("choice", "Choice", ["low", "high"]);
