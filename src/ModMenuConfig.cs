@@ -37,8 +37,10 @@ namespace MioModdingApi
 
             try
             {
-                // Valid JSON that isn't an object gives null here and makes no .broken copy.
-                return JsonNode.Parse(File.ReadAllText(path)) as JsonObject;
+                // Valid JSON that isn't an object gives null here and makes no .broken copy. A
+                // repeated property fails here, not on its first read.
+                return JsonNode.Parse(File.ReadAllText(path),
+                    documentOptions: new JsonDocumentOptions { AllowDuplicateProperties = false }) as JsonObject;
             }
             catch (Exception e)
             {

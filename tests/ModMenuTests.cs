@@ -82,12 +82,14 @@ public class ModMenuTests
         Assert.Equal((7, 0), (number.Value, number.DefaultValue));
     }
 
-    [Fact]
-    public void AFileThatIsNotJsonIsKeptAsBroken()
+    [Theory]
+    [InlineData("not json")]
+    [InlineData("{\"MioModdingApi\":{},\"MioModdingApi\":{}}")]
+    public void AnUnreadableFileIsKeptAsBroken(string config)
     {
-        (string output, string game) = Start.RunExample("quit\n", "not json");
+        (string output, string game) = Start.RunExample("quit\n", config);
         Assert.Contains("could not read", output);
-        Assert.Equal("not json", File.ReadAllText(Path.Combine(game, "mods", "MioModdingApi", "mod-menu.json.broken")));
+        Assert.Equal(config, File.ReadAllText(Path.Combine(game, "mods", "MioModdingApi", "mod-menu.json.broken")));
     }
 
     [Fact]
