@@ -18,12 +18,12 @@ public abstract class ModMenuOption {
     // same change.
     private int knownIndex;
 
-    internal bool RowNeedsSync;
-
     /// <summary>
     /// Set only after SetIndex writes a new value from managed code. PollNative leaves it alone
     /// because that change arrived through the cell itself.
     /// </summary>
+    internal bool RowNeedsSync;
+
     private protected unsafe ModMenuOption(ModMenuPage page, string id, string title, string description) {
         ArgumentException.ThrowIfNullOrWhiteSpace(id);
         ArgumentException.ThrowIfNullOrWhiteSpace(title);
@@ -37,7 +37,7 @@ public abstract class ModMenuOption {
         Cell = (int*)NativeMemory.AllocZeroed(sizeof(int));
         // For ModId "MyMod" and id "Speed" this gives "MIO_MODDING_API.MOD_MENU.MyMod.Speed", and
         // the title key is that plus ".TITLE".
-        var key = "MIO_MODDING_API.MOD_MENU." + page.ModId + "." + id;
+        var key = ModMenu.KeyPrefix + page.ModId + "." + id;
         TitleKey = key + ".TITLE";
         Localization.AddString(TitleKey, title);
         // Without a description no description string is registered.
@@ -166,9 +166,7 @@ public abstract class ModMenuOption {
     private protected string ValueKey(int index) {
         // For option "MyMod.Speed" and index 2 this gives
         // "MIO_MODDING_API.MOD_MENU.MyMod.Speed.VALUE.2".
-        var option = Page.ModId + "." + Id;
-        return "MIO_MODDING_API.MOD_MENU." + option +
-               ".VALUE." + index.ToString();
+        return ModMenu.KeyPrefix + Page.ModId + "." + Id + ".VALUE." + index;
     }
 
     internal abstract JsonNode ToJson();
