@@ -108,11 +108,11 @@ public sealed class KeybindOption : ModMenuOption {
         set => Set(value, value != Key.Key_dummy ? Mouse_button.Mouse_none : Binding->mouse_btn, Binding->gamepad_button, true);
     }
 
-    public unsafe MioGame.Mouse_button MouseButton {
+    public unsafe Mouse_button MouseButton {
         get => Binding->mouse_btn;
         // A mouse button clears the key. Mouse_none clears only the mouse button and keeps the
         // key.
-        set => Set(value != MioGame.Mouse_button.Mouse_none ? Key.Key_dummy : Binding->key_primary, value, Binding->gamepad_button, true);
+        set => Set(value != Mouse_button.Mouse_none ? Key.Key_dummy : Binding->key_primary, value, Binding->gamepad_button, true);
     }
 
     public unsafe Gamepad_button Button {

@@ -101,10 +101,10 @@ internal static partial class ModMenuUi
         Ui_interactive_node* root = menu.Tab.d;
         if (root is null || self->confirm_window.window_open)
             return;
-        if (((uint)root->rt_flags & (uint)Ui_interactive_node.Rt_flags.Is_disabled) != 0)
+        if ((root->rt_flags & Ui_interactive_node.Rt_flags.Is_disabled) != 0)
             Globals.audio.game.play_sfx_ui(Sfx_ui.d);
         // Is_interactive is the flag SetHover sets, so its absence means the tab is not hovered.
-        if (((uint)root->rt_flags & (uint)Ui_interactive_node.Rt_flags.Is_interactive) == 0)
+        if ((root->rt_flags & Ui_interactive_node.Rt_flags.Is_interactive) == 0)
         {
             if (menu.Previewing)
             {
@@ -853,7 +853,7 @@ internal static partial class ModMenuUi
         if (row->kind != Ui_settings.Widget.Kind.Button_binding || !TryGetKeybind(row, out KeybindOption? keybind))
             return;
 
-        ref Input_btn clear = ref Globals.input.game.kb.keys.keys.data[339];
+        ref Input_btn clear = ref Globals.input.game.kb.keys.keys.data[(int)KeybindOption.ClearKey];
         if (!clear.pressed)
             return;
         // Consumed here, in the prefix, so the game's update that follows does not also handle the
