@@ -29,12 +29,12 @@ namespace MioModdingApi
         {
             // Looked up by reflection so this works with loaders that have FileLogSink and with
             // those that don't. The branch is chosen once, when the hooks are applied.
-            if (typeof(MioModLoader.ModLoader).GetProperty("FileLogSink", BindingFlags.Public | BindingFlags.Static) is { } sink)
+            if (typeof(ModLoader).GetProperty("FileLogSink", BindingFlags.Public | BindingFlags.Static) is { } sink)
             {
                 // Write returns false until the game has a log handle. Once it has one,
                 // FlushFileLog is invoked once from the update hook.
                 sink.SetValue(null, (Func<string, bool>)Write);
-                flushFileLog = typeof(MioModLoader.ModLoader).GetMethod("FlushFileLog", BindingFlags.Public | BindingFlags.Static);
+                flushFileLog = typeof(ModLoader).GetMethod("FlushFileLog", BindingFlags.Public | BindingFlags.Static);
                 On.MioGame.On_Metagame.update.Suffix += Metagame_update_Suffix;
             }
             else
